@@ -82,7 +82,7 @@ namespace EldcoresLauncher
 
     internal sealed class UpdateWindow : Form
     {
-        private readonly Label status; private readonly Button retry; private bool busy; private volatile bool closing;
+        private readonly Label status; private readonly Button retry; private bool busy; private volatile bool closing; private System.Threading.Tasks.Task<string> update;
         internal UpdateWindow()
         {
             Text = "Eldcores"; ClientSize = new Size(430, 156); StartPosition = FormStartPosition.CenterScreen;
@@ -96,7 +96,8 @@ namespace EldcoresLauncher
             retry.Click += delegate { BeginUpdate(); };
             Controls.AddRange(new Control[] { title, status, progress, retry });
             Shown += delegate { BeginUpdate(); };
-            FormClosing += delegate { closing = true; };
+            // The update is awaited, so that the process lives until a running script has been killed.
+            FormClosing += delegate { closing = true; try { if (update != null) update.Wait(); } catch (AggregateException) { } };
         }
 
         private async void BeginUpdate()
@@ -105,7 +106,7 @@ namespace EldcoresLauncher
             if (busy) return; busy = true; retry.Visible = false;
             try
             {
-                string executable = await System.Threading.Tasks.Task.Run(new Func<string>(Update));
+                string executable = await (update = System.Threading.Tasks.Task.Run(new Func<string>(Update)));
                 // After the window starts closing, the client is not launched.
                 if (closing) return;
                 status.Text = "Starting Eldcores...";

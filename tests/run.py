@@ -1,8 +1,7 @@
 #!/usr/bin/env python3
-"""The launcher's tests, run as its users run it: the built EldcoresLauncher.exe under Mono, stubs/ as the
-current directory, against the feed stand-in on 127.0.0.1, each test in a fresh copy of the output folder.
-Run it under an X display (xvfb-run -a) for the window's tests."""
-import ctypes, glob, os, re, shutil, subprocess, sys, tempfile, time, urllib.request
+"""The launcher's tests: the built .exe under Mono, with stubs/ as the current directory, against the feed
+stand-in, each test in a fresh copy of the output folder. Run it under xvfb-run -a."""
+import ctypes, os, re, shutil, subprocess, sys, tempfile, time, urllib.request
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 STUBS, BUILD = os.path.join(ROOT, 'stubs'), os.path.join(ROOT, 'src', 'bin', 'Debug', 'net48')
@@ -45,8 +44,12 @@ def fails_with(folder, message):
     assert (code, out) == (1, '') and message in err, (code, out, err)
 
 
+def read(path):
+    return open(path).read() if os.path.exists(path) else ''
+
+
 def downloads():
-    with open(feed_log.name) as log: return log.read().count('GET /Eldcores.zip')
+    return read(feed_log.name).count('GET /Eldcores.zip')
 
 
 def windows():
@@ -79,7 +82,7 @@ def close(window):
 
 
 subprocess.run(['dotnet', 'build', os.path.join(ROOT, 'src', 'EldcoresLauncher.csproj')], check=True, stdout=subprocess.DEVNULL)
-with open(os.path.join(BUILD, SETTINGS)) as file: FEED = file.read().strip().split('=', 1)[1]
+FEED = read(os.path.join(BUILD, SETTINGS)).strip().split('=', 1)[1]
 feed_log = tempfile.NamedTemporaryFile('w+')
 feed_server = subprocess.Popen([os.path.join(STUBS, 'feed.sh')], stdout=feed_log, stderr=feed_log)
 until(lambda: served(FEED))
@@ -103,7 +106,7 @@ def a_launcher_named_opengl_in_any_case_starts_the_opengl_client():
 
 @test
 def a_package_whose_sha256_is_not_the_feeds_is_refused():
-    with open(os.path.join(STUBS, 'feed', 'latest.json')) as file: latest = file.read()
+    latest = read(os.path.join(STUBS, 'feed', 'latest.json'))
     with open(os.path.join(STUBS, 'feed', 'wrong.json'), 'w') as file: file.write(re.sub('[0-9a-f]{64}', '0' * 64, latest))
     folder = fresh()
     feed(folder, FEED.replace('latest.json', 'wrong.json'))
@@ -148,14 +151,14 @@ def the_window_shows_a_failure_and_tries_again():
 
 @test
 def closing_the_window_kills_the_updater_and_starts_no_client():
-    with open(os.path.join(BUILD, 'Update-Eldcores.ps1')) as file: script = file.read()
+    script = read(os.path.join(BUILD, 'Update-Eldcores.ps1'))
     folder = fresh(script.replace('$ErrorActionPreference', '$PID | Set-Content "$PSScriptRoot/updater.pid"; Start-Sleep 10\n$ErrorActionPreference', 1))
     process = launcher(folder, wait=False)
-    until(lambda: os.path.exists(os.path.join(folder, 'updater.pid')) and windows())
+    updater = lambda: read(os.path.join(folder, 'updater.pid')).strip()
+    until(lambda: updater() and windows())
     close(windows()[0])
     out, err = process.communicate(timeout=8)
-    updater = open(os.path.join(folder, 'updater.pid')).read().strip()
-    assert out == '' and not os.path.exists('/proc/' + updater), (out, err)
+    assert out == '' and not os.path.exists('/proc/' + updater()), (out, err)
 
 
 feed_server.terminate()

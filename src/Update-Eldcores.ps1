@@ -6,7 +6,7 @@ $ProgressPreference = 'SilentlyContinue'
 try
 {
     $feed = (Get-Content (Join-Path $PSScriptRoot 'Update-Eldcores.settings') | Where-Object { $_ -like 'FeedUrl=*' }).Substring(8).Trim()
-    Write-Output "Checking Eldcores updates at $feed"
+    Write-Output 'Checking Eldcores updates...'
     $latest = Invoke-RestMethod $feed
     $sha256 = $latest.sha256.ToLowerInvariant()
     $release = Join-Path $PSScriptRoot ".eldcores/releases/$sha256"

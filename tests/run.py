@@ -21,13 +21,12 @@ def test(function):
 def fresh(script=None):
     folder = os.path.join(tempfile.mkdtemp(), 'Eldcores')
     shutil.copytree(BUILD, folder, ignore=shutil.ignore_patterns('.eldcores'))
-    if script is not None:
-        with open(os.path.join(folder, 'Update-Eldcores.ps1'), 'w') as file: file.write(script)
+    if script is not None: write(os.path.join(folder, 'Update-Eldcores.ps1'), script)
     return folder
 
 
 def feed(folder, address):
-    with open(os.path.join(folder, SETTINGS), 'w') as file: file.write('FeedUrl=' + address + '\n')
+    write(os.path.join(folder, SETTINGS), 'FeedUrl=' + address + '\n')
 
 
 def launcher(folder, *args, name='EldcoresLauncher.exe', wait=True):
@@ -46,6 +45,10 @@ def fails_with(folder, message):
 
 def read(path):
     return open(path).read() if os.path.exists(path) else ''
+
+
+def write(path, text):
+    with open(path, 'w') as file: file.write(text)
 
 
 def downloads():
@@ -107,7 +110,7 @@ def a_launcher_named_opengl_in_any_case_starts_the_opengl_client():
 @test
 def a_package_whose_sha256_is_not_the_feeds_is_refused():
     latest = read(os.path.join(STUBS, 'feed', 'latest.json'))
-    with open(os.path.join(STUBS, 'feed', 'wrong.json'), 'w') as file: file.write(re.sub('[0-9a-f]{64}', '0' * 64, latest))
+    write(os.path.join(STUBS, 'feed', 'wrong.json'), re.sub('[0-9a-f]{64}', '0' * 64, latest))
     folder = fresh()
     feed(folder, FEED.replace('latest.json', 'wrong.json'))
     fails_with(folder, 'The client update could not finish. Please try again.')

@@ -4,6 +4,7 @@ using System.IO;
 using System.Drawing;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace EldcoresLauncher
@@ -82,7 +83,7 @@ namespace EldcoresLauncher
 
     internal sealed class UpdateWindow : Form
     {
-        private readonly Label status; private readonly Button retry; private bool busy; private volatile bool closing; private System.Threading.Tasks.Task<string> update;
+        private readonly Label status; private readonly Button retry; private bool busy; private volatile bool closing; private Task<string> update;
         internal UpdateWindow()
         {
             Text = "Eldcores"; ClientSize = new Size(430, 156); StartPosition = FormStartPosition.CenterScreen;
@@ -106,7 +107,7 @@ namespace EldcoresLauncher
             if (busy) return; busy = true; retry.Visible = false;
             try
             {
-                string executable = await (update = System.Threading.Tasks.Task.Run(new Func<string>(Update)));
+                string executable = await (update = Task.Run(new Func<string>(Update)));
                 // After the window starts closing, the client is not launched.
                 if (closing) return;
                 status.Text = "Starting Eldcores...";

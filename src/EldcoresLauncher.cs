@@ -107,7 +107,7 @@ namespace EldcoresLauncher
             if (busy) return; busy = true; retry.Visible = false;
             try
             {
-                string executable = await (update = Task.Run(new Func<string>(Update)));
+                string executable = await (update = Task.Run(RunUpdate));
                 // After the window starts closing, the client is not launched.
                 if (closing) return;
                 status.Text = "Starting Eldcores...";
@@ -129,6 +129,6 @@ namespace EldcoresLauncher
         /// Progress is marshalled to the UI thread. It is dropped once the window is closing or has
         /// no handle, including when the handle goes away just before BeginInvoke.
         /// </summary>
-        private new string Update() { return Program.Update(delegate(string message) { if (closing || IsDisposed || !IsHandleCreated) return; try { BeginInvoke((Action)delegate { status.Text = message; }); } catch (InvalidOperationException) { } }, delegate { return closing; }); }
+        private string RunUpdate() { return Program.Update(delegate(string message) { if (closing || IsDisposed || !IsHandleCreated) return; try { BeginInvoke((Action)delegate { status.Text = message; }); } catch (InvalidOperationException) { } }, delegate { return closing; }); }
     }
 }

@@ -13,7 +13,7 @@ namespace EldcoresLauncher
     {
         internal static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         /// <summary>
-        /// A client file name containing "OpenGL" selects that renderer, and any other name selects
+        /// A launcher file name containing "OpenGL" selects that renderer, and any other name selects
         /// DX. The choice goes to the script and picks the client executable.
         /// </summary>
         internal static readonly string Renderer = Path.GetFileName(Application.ExecutablePath).IndexOf("OpenGL", StringComparison.OrdinalIgnoreCase) >= 0 ? "OpenGL" : "DX";

@@ -144,8 +144,8 @@ def the_window_shows_a_failure_and_tries_again():
     feed(folder, 'http://127.0.0.1:9/latest.json')
     process = launcher(folder, wait=False)
     until(lambda: len(windows()) == 2)
-    subprocess.run(['xdotool', 'key', 'Return'], check=True)
-    until(lambda: len(windows()) == 1)
+    # The key reaches the message box only once it is mapped under the pointer, so it is pressed until the box closes.
+    until(lambda: subprocess.run(['xdotool', 'key', 'Return'], check=True) and len(windows()) == 1)
     feed(folder, FEED)
     subprocess.run(['xdotool', 'mousemove', '--window', windows()[0], '355', '134', 'click', '1'], check=True)
     out, err = process.communicate(timeout=60)
